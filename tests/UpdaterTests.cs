@@ -21,8 +21,7 @@ namespace TalraLia.Tests
 
         private static Process Start(string file, params string[] args)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo(file, args);
-            return Process.Start(startInfo);
+            return Process.Start(file, args);
         }
 
         [Fact]
